@@ -73,6 +73,42 @@ namespace LanmeLio.Calibration
         public ChartData BiggestJump { get; set; }
     }
 
+    /// <summary>
+    /// One jump, rise or shutdown found in the log.
+    /// </summary>
+    internal sealed class GaugeEvent
+    {
+        public EventKind Kind { get; set; }
+        public DateTime Time { get; set; }
+        public double FromPercent { get; set; }
+        public double ToPercent { get; set; }
+        public double Minutes { get; set; }
+        public double? ExpectedDrop { get; set; }
+
+        /// <summary>How far the percentage moved, as a positive number for a drop.</summary>
+        public double Size { get { return FromPercent - ToPercent; } }
+
+        /// <summary>
+        /// The part of the change that the power draw does not explain: all of it with no
+        /// expectation, never below 0.
+        /// </summary>
+        public double Excess { get { return Math.Max(0, Size - (ExpectedDrop ?? 0)); } }
+    }
+
+    /// <summary>
+    /// How far the calibration cycle has come since a moment. Each step is null until reached.
+    /// </summary>
+    internal sealed class CalibrationProgress
+    {
+        public DateTime Since { get; set; }
+        public DateTime? FullAndRested { get; set; }
+        public DateTime? RanDown { get; set; }
+        public double? RanDownTo { get; set; }
+        public DateTime? Recharged { get; set; }
+
+        public bool Done { get { return Recharged != null; } }
+    }
+
     internal static class Analyzer
     {
         /// <summary>

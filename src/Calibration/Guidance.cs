@@ -3,6 +3,19 @@ using System.Collections.Generic;
 using System.Linq;
 
 namespace LanmeLio.Calibration {
+    // One maker's advice; Maker is the key Guidance.For matches.
+    internal sealed class MakerTip {
+        public MakerTip(string maker, string title, string text) {
+            Maker = maker;
+            Title = title;
+            Text = text;
+        }
+
+        public string Maker { get; private set; }
+        public string Title { get; private set; }
+        public string Text { get; private set; }
+    }
+
     // The calibration cycle as it exists on its own, and what each maker's tools say about it.
     static class Guidance {
         // Steps: { short label, what to expect }.
