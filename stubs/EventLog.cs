@@ -16,7 +16,6 @@ namespace System.Diagnostics.Eventing.Reader
     internal enum PathType
     {
         LogName = 1,
-        FilePath = 2,
     }
 
     internal class EventLogException : Exception
