@@ -69,7 +69,10 @@ namespace LanmeLio.Kit
             return new ManagementObjectSearcher(wql).Get();
         }
 
-        private static string Text(object value)
+        /// <summary>
+        /// A WMI property as trimmed text, or null when it is missing or blank.
+        /// </summary>
+        public static string Text(object value)
         {
             string s = value == null ? null : value.ToString().Trim();
             return string.IsNullOrEmpty(s) ? null : s;
