@@ -166,10 +166,12 @@ namespace LanmeLio.Calibration
                 foreach (var boot in shutdowns)
                 {
                     // The shutdown is pinned to the last reading before the boot. That reading
-                    // must be on battery, the app must not have closed after it, and it must be
-                    // within 24 hours. Any other boot is kept as unexplained.
+                    // must be on battery, the app must not have closed after it, it must be
+                    // within 24 hours, and no other boot may lie between it and this one. Any
+                    // other boot is kept as unexplained.
                     var last = s.LastOrDefault(x => x.Time < boot);
                     if (last != null && !last.ClosedAfter && !last.Ac && (boot - last.Time).TotalHours <= 24
+                        && !shutdowns.Any(x => x > last.Time && x < boot)
                         && !s.Any(x => x.Time > last.Time && x.Time < boot))
                         d.Events.Add(new GaugeEvent
                         {

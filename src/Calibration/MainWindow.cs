@@ -150,6 +150,8 @@ namespace LanmeLio.Calibration {
           Sessions = s.LoadSessions()
         };
       }, delegate(Loaded l) {
+        // The user may have switched to demo while the load was running; the demo stays.
+        if (demo) return;
         machine = l.Machine; snap = l.Snapshot; samples = l.Samples; shutdowns = l.Shutdowns; sessions = l.Sessions;
         // With no battery, the timer stays stopped and no sample is logged.
         if (!snap.Found) { ShowNoBattery(); return; }

@@ -68,6 +68,7 @@ namespace LanmeLio.Calibration.Tests
                 T0.AddSeconds(30 * 9).AddMinutes(3),    // 3 minutes after the 35.5% reading
                 T0.AddDays(-3).AddMinutes(10),          // after the app was closed
                 T0.AddDays(2),                          // no reading within 24 hours
+                T0.AddSeconds(30 * 9).AddMinutes(40),   // a second boot with no reading between
             };
             Diagnosis d = Analyzer.Run(s, null, boots, T0.AddDays(-5));
 
@@ -75,7 +76,7 @@ namespace LanmeLio.Calibration.Tests
             Assert.Equal(35.5, shut.FromPercent);
             Assert.Equal(T0.AddSeconds(270), shut.Time);
             Assert.Equal(35.5, d.ShutdownPercent);
-            Assert.Equal(2, d.UnexplainedShutdowns.Count);
+            Assert.Equal(3, d.UnexplainedShutdowns.Count);
             Assert.Equal(75, d.Score);
         }
 
