@@ -53,9 +53,9 @@ namespace LanmeLio.Calibration {
 
       PrivacyText = "Reads the battery's charge, capacity and power draw from Windows, and the times of unexpected restarts from the System event log. Readings and your saved snapshots stay on this PC (in your local app data folder). Nothing is uploaded, and no serial numbers or user names are read. Links open lanmelio.com in your browser.";
 
-      AddHeaderButton("Refresh", "\uE72C", ButtonKind.Secondary, "Read the battery again (F5)", Start);
+      AddHeaderButton("Refresh", Glyphs.Refresh, ButtonKind.Secondary, "Read the battery again (F5)", Start);
       demoButton = AddHeaderButton(demo ? "Use my battery" : "Show demo",
-        demo ? "\uE850" : "\uE768", ButtonKind.Secondary,
+        demo ? Glyphs.Battery : Glyphs.Play, ButtonKind.Secondary,
         "Switch between your battery and sample data", ToggleDemo);
       AddStandardButtons("/apps/battery-calibration-assistant");
 
@@ -81,8 +81,8 @@ namespace LanmeLio.Calibration {
       events.EmptyText = "No jumps or early shutdowns found yet.";
       progress.Span = 6; compare.Span = 6; steps.Span = 6; makers.Span = 6;
 
-      compare.AddAction("Save as before", ButtonKind.Secondary, "\uE74E", () => SaveSession("before"));
-      compare.AddAction("Save as after", ButtonKind.Primary, "\uE73E", () => SaveSession("after"));
+      compare.AddAction("Save as before", ButtonKind.Secondary, Glyphs.Save, () => SaveSession("before"));
+      compare.AddAction("Save as after", ButtonKind.Primary, Glyphs.CheckMark, () => SaveSession("after"));
       compare.AddAction("Clear", ButtonKind.Link, null, ClearSessions);
 
       timer = new System.Windows.Forms.Timer();
@@ -119,7 +119,7 @@ namespace LanmeLio.Calibration {
     void ToggleDemo() {
       demo = !demo;
       Header.Relabel(demoButton, demo ? "Use my battery" : "Show demo");
-      demoButton.Glyph = demo ? "\uE850" : "\uE768";
+      demoButton.Glyph = demo ? Glyphs.Battery : Glyphs.Play;
       Header.LayoutButtons();
       Start();
     }
@@ -160,7 +160,7 @@ namespace LanmeLio.Calibration {
         timer.Start();
       }, delegate(Exception ex) {
         ShowMessage(Tone.Bad, "Could not read the battery", ex.Message)
-          .AddAction("Try again", ButtonKind.Primary, "\uE72C", Start);
+          .AddAction("Try again", ButtonKind.Primary, Glyphs.Refresh, Start);
         Relayout();
       });
     }
@@ -171,7 +171,7 @@ namespace LanmeLio.Calibration {
         ? "This looks like a virtual machine, which has no battery for Windows to read."
         : "Windows reports no laptop battery on this PC, so there is no percentage to check. Desktop PCs have none.";
       ShowMessage(Tone.Info, "No battery found", why + " Show demo to see how the assistant checks a laptop battery: sudden % drops, early shutdowns, capacity and a before/after calibration comparison.")
-        .AddAction("Show demo", ButtonKind.Primary, "\uE768", ToggleDemo);
+        .AddAction("Show demo", ButtonKind.Primary, Glyphs.Play, ToggleDemo);
       Relayout();
       ContentReady();
     }
@@ -336,7 +336,7 @@ namespace LanmeLio.Calibration {
       } else {
         LanmeLio.Kit.Item want = new LanmeLio.Kit.Item(Tone.Info, "Watching for sudden % drops",
           "Use the laptop on battery with this window open (minimized is fine). A reading is taken every 30 seconds and compared with the power draw.");
-        want.Glyph = "\uE823";
+        want.Glyph = Glyphs.Clock;
         if (earlierDrops > 0) want.Chip(earlierDrops + (earlierDrops == 1 ? " drop" : " drops") + " before calibration", Tone.Neutral);
         items.Add(want);
       }
@@ -398,12 +398,12 @@ namespace LanmeLio.Calibration {
       }
       if (demo) {
         LanmeLio.Kit.Item sample = new LanmeLio.Kit.Item(Tone.Info, "Sample log", "3 days of readings every 30 seconds from a sample laptop, with " + diag.SampleCount.ToString("N0", Inv) + " readings.");
-        sample.Glyph = "\uE9D2";
+        sample.Glyph = Glyphs.Chart;
         items.Add(sample);
       } else {
         LanmeLio.Kit.Item log = new LanmeLio.Kit.Item(Tone.Info, "Logging every 30 seconds while this window is open",
           (diag.FirstSample.HasValue ? "Readings since " + When(diag.FirstSample.Value) : "Readings") + " stay on this PC for " + LookbackDays + " days. Minimize the window to keep logging.");
-        log.Glyph = "\uE9D2";
+        log.Glyph = Glyphs.Chart;
         log.Value = Analyzer.Hours(diag.BatteryHours) + " on battery";
         log.PlainValue = true;
         log.WithAction("Clear log", null, ClearLog);
@@ -486,10 +486,10 @@ namespace LanmeLio.Calibration {
           saved ? "Calibration done and compared" : "Calibration done",
           saved ? "Your after snapshot is in the comparison." : diag.ScoreFrom != null
             ? "Accuracy now counts only readings since " + When(p.Recharged.Value) + ". Click Save as after to compare."
-            : "Use the laptop on battery for 30 minutes or more with this app open, then click Save as after.") { Glyph = "\uE734" });
+            : "Use the laptop on battery for 30 minutes or more with this app open, then click Save as after.") { Glyph = Glyphs.Star });
       } else if (before == null) {
         items.Add(new LanmeLio.Kit.Item(Tone.Info, "Tip: save a before snapshot first",
-          "Progress is then tracked from that moment, and you can compare the results afterwards.") { Glyph = "\uE946" });
+          "Progress is then tracked from that moment, and you can compare the results afterwards.") { Glyph = Glyphs.Info });
       }
       progress.SetItems(items);
     }
@@ -669,7 +669,7 @@ namespace LanmeLio.Calibration {
         // The power-settings link is attached to the fourth step by position, so it depends on the
         // order of Guidance.Steps.
         if (i == 3) {
-          LanmeLio.Kit.Item link = it.WithAction("Power settings", "\uE713", OpenPowerSettings);
+          LanmeLio.Kit.Item link = it.WithAction("Power settings", Glyphs.Settings, OpenPowerSettings);
           link.ActionKind = ButtonKind.Link;
         }
         steps.Add(it);
@@ -682,14 +682,14 @@ namespace LanmeLio.Calibration {
       List<LanmeLio.Kit.Item> tips = new List<LanmeLio.Kit.Item>();
       foreach (MakerTip t in Guidance.For(maker, out highlighted)) {
         LanmeLio.Kit.Item it = new LanmeLio.Kit.Item(Tone.Info, t.Title, t.Text);
-        it.Glyph = "\uE7F8";
+        it.Glyph = Glyphs.Computer;
         // When the maker matches, only the first tip is marked as the user's laptop.
         if (highlighted && tips.Count == 0) { it.Chip("Your laptop", Tone.Good); it.Tone = Tone.Good; }
         tips.Add(it);
       }
       LanmeLio.Kit.Item guide = new LanmeLio.Kit.Item(Tone.Info, "Read the full guide", "Why percentages drift, when calibration helps and when a battery is simply worn out.");
-      guide.Glyph = "\uE774";
-      guide.WithAction("Calibration guide", "\uE71B", delegate { Links.Open(this, SiteLinks.Go("guide", SiteLinks.P("topic", "battery-calibration"))); }).ActionKind = ButtonKind.Link;
+      guide.Glyph = Glyphs.Globe;
+      guide.WithAction("Calibration guide", Glyphs.Link, delegate { Links.Open(this, SiteLinks.Go("guide", SiteLinks.P("topic", "battery-calibration"))); }).ActionKind = ButtonKind.Link;
       tips.Add(guide);
       makers.SetItems(tips);
     }
