@@ -674,7 +674,7 @@ namespace LanmeLio.Calibration {
         }
         steps.Add(it);
       }
-      steps.Add(new LanmeLio.Kit.Item(Tone.Warn, "Not a routine", "A full calibration cycle is a deep discharge. Do it when the percentage looks wrong, at most every couple of months, not as a routine."));
+      steps.Add(new LanmeLio.Kit.Item(Tone.Warn, "Not a routine", Guidance.Caution));
       this.steps.SetItems(steps);
 
       bool highlighted;
