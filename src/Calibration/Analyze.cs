@@ -42,7 +42,7 @@ namespace LanmeLio.Calibration
             {
                 var s = EarlyShutdowns.ToList();
                 // The highest level the laptop died at early, or null when there was none.
-                return s.Count == 0 ? (double?)null : (double?)s.Max(e => e.FromPercent);
+                return s.Count == 0 ? (double?)null : s.Max(e => e.FromPercent);
             }
         }
 

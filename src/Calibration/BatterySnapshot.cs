@@ -68,7 +68,7 @@ namespace LanmeLio.Calibration
                 if (FullMWh == null || DesignMWh == null || DesignMWh.Value <= 0L) return null;
                 // 40000 full against 50000 design gives 20. A pack above design gives 0, not a
                 // negative value.
-                return Math.Max(0, (1.0 - (double)FullMWh.Value / (double)DesignMWh.Value) * 100.0);
+                return Math.Max(0, (1.0 - (double)FullMWh.Value / DesignMWh.Value) * 100.0);
             }
         }
 

@@ -44,7 +44,7 @@ namespace LanmeLio.Calibration {
     List<DateTime> shutdowns = new List<DateTime>();
     List<CalibrationSession> sessions = new List<CalibrationSession>();
 
-    static readonly System.Globalization.CultureInfo Inv = System.Globalization.CultureInfo.InvariantCulture;
+    static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
 
     public MainWindow(bool demo, string dataDir) : base(MarkStyle.Calibration) {
       this.demo = demo;
@@ -421,8 +421,7 @@ namespace LanmeLio.Calibration {
     }
 
     void FillCharts() {
-      ChartData d = diag.Latest;
-      SetChart(latestChart, d, false);
+      SetChart(latestChart, diag.Latest, false);
       latestChart.TitleNote = diag.Latest.Note;
       if (diag.BiggestJump != null) {
         SetChart(jumpChart, diag.BiggestJump, true);
@@ -506,8 +505,8 @@ namespace LanmeLio.Calibration {
       s.Id = Guid.NewGuid().ToString("N");
       s.Label = label;
       s.Time = DateTime.Now;
-      s.FullMWh = snap.FullMWh.HasValue ? snap.FullMWh.Value : (double?)null;
-      s.DesignMWh = snap.DesignMWh.HasValue ? snap.DesignMWh.Value : (double?)null;
+      s.FullMWh = snap.FullMWh;
+      s.DesignMWh = snap.DesignMWh;
       s.WearPercent = snap.WearPercent;
       s.Cycles = snap.CycleCount;
       List<GaugeEvent> scored = diag.ScoredEvents.ToList();
