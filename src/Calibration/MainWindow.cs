@@ -300,7 +300,7 @@ namespace LanmeLio.Calibration {
     }
 
     void FillFindings() {
-      List<LanmeLio.Kit.Item> items = new List<LanmeLio.Kit.Item>();
+      List<Item> items = new List<Item>();
       // Half an hour of scored battery time is needed before the card can claim there were no
       // drops. Under that, it shows the waiting item instead.
       bool scored = diag.ScoredHours >= 0.5;
@@ -320,7 +320,7 @@ namespace LanmeLio.Calibration {
         // Warn.
         GaugeEvent worst = scoredDrops.OrderByDescending(delegate(GaugeEvent e) { return e.Excess; }).First();
         bool minor = worst.Size < 5;
-        LanmeLio.Kit.Item drop = new LanmeLio.Kit.Item(
+        Item drop = new Item(
           worst.Size >= 8 ? Tone.Bad : minor ? Tone.Info : Tone.Warn,
           minor ? (scoredDrops.Count == 1 ? "A small % step" : scoredDrops.Count + " small % steps")
                 : (scoredDrops.Count == 1 ? "A sudden % drop" : scoredDrops.Count + " sudden % drops"),
@@ -330,11 +330,11 @@ namespace LanmeLio.Calibration {
         if (earlierDrops > 0) drop.Chip(earlierDrops + (earlierDrops == 1 ? " drop" : " drops") + " before calibration", Tone.Neutral);
         items.Add(drop);
       } else if (scored) {
-        LanmeLio.Kit.Item good = new LanmeLio.Kit.Item(Tone.Good, "No sudden % drops", "In " + Analyzer.Hours(diag.ScoredHours) + " on battery" + (diag.ScoreFrom != null ? " since the calibration" : "") + ", the percentage went down in step with the power draw.");
+        Item good = new Item(Tone.Good, "No sudden % drops", "In " + Analyzer.Hours(diag.ScoredHours) + " on battery" + (diag.ScoreFrom != null ? " since the calibration" : "") + ", the percentage went down in step with the power draw.");
         if (earlierDrops > 0) good.Chip(earlierDrops + (earlierDrops == 1 ? " drop" : " drops") + " before calibration", Tone.Neutral);
         items.Add(good);
       } else {
-        LanmeLio.Kit.Item want = new LanmeLio.Kit.Item(Tone.Info, "Watching for sudden % drops",
+        Item want = new Item(Tone.Info, "Watching for sudden % drops",
           "Use the laptop on battery with this window open (minimized is fine). A reading is taken every 30 seconds and compared with the power draw.");
         want.Glyph = Glyphs.Clock;
         if (earlierDrops > 0) want.Chip(earlierDrops + (earlierDrops == 1 ? " drop" : " drops") + " before calibration", Tone.Neutral);
@@ -346,26 +346,26 @@ namespace LanmeLio.Calibration {
       if (realShutdowns.Count > 0) {
         // The shutdown shown is the one at the highest percentage, not the most recent one.
         GaugeEvent last = realShutdowns.OrderByDescending(delegate(GaugeEvent e) { return e.FromPercent; }).First();
-        LanmeLio.Kit.Item shut = new LanmeLio.Kit.Item(Tone.Bad, "Shut down at " + P(last.FromPercent) + " on battery",
+        Item shut = new Item(Tone.Bad, "Shut down at " + P(last.FromPercent) + " on battery",
           "The last reading before Windows lost power was " + P(last.FromPercent) + " (" + When(last.Time) + "). A calibrated, healthy battery runs down to a few percent. Calibrate first; if it keeps happening, the battery is likely worn out.");
         shut.Value = realShutdowns.Count == 1 ? "once" : realShutdowns.Count + " times";
         if (earlierShut > 0) shut.Chip(earlierShut + " before calibration", Tone.Neutral);
         items.Add(shut);
       } else if (earlierShut > 0) {
         GaugeEvent last = diag.EarlyShutdowns.OrderByDescending(delegate(GaugeEvent e) { return e.FromPercent; }).First();
-        LanmeLio.Kit.Item all = new LanmeLio.Kit.Item(Tone.Good, "No early shutdowns since the calibration",
+        Item all = new Item(Tone.Good, "No early shutdowns since the calibration",
           "Before it, the laptop lost power at " + P(last.FromPercent) + " on battery (" + When(last.Time) + ").");
         items.Add(all);
       } else if (diag.UnexplainedShutdowns.Count > 0) {
         int n = diag.UnexplainedShutdowns.Count;
-        LanmeLio.Kit.Item u = new LanmeLio.Kit.Item(Tone.Info,
+        Item u = new Item(Tone.Info,
           n == 1 ? "1 unexpected restart in " + LookbackDays + " days" : n + " unexpected restarts in " + LookbackDays + " days",
           "There's no battery reading from just before " + (n == 1 ? "it" : "them") + ". If the laptop switched itself off on battery, keep this app open so the next one shows the %.");
         u.Value = When(diag.UnexplainedShutdowns.Max());
         u.PlainValue = true;
         items.Add(u);
       } else {
-        items.Add(new LanmeLio.Kit.Item(Tone.Good, "No early shutdowns",
+        items.Add(new Item(Tone.Good, "No early shutdowns",
           "Windows hasn't lost power unexpectedly in the last " + LookbackDays + " days."));
       }
 
@@ -376,32 +376,32 @@ namespace LanmeLio.Calibration {
           : health.Value < 80 ? " Some wear is normal; it makes early shutdowns more likely, not the % wrong by itself."
           : " Healthy capacity.";
         string cycles = (snap.CycleCount.HasValue && snap.CycleCount.Value > 0) ? ", " + snap.CycleCount.Value + " cycles." : ".";
-        LanmeLio.Kit.Item cap = new LanmeLio.Kit.Item(t, "Holds " + Math.Round(health.Value).ToString("0", Inv) + "% of its design capacity",
+        Item cap = new Item(t, "Holds " + Math.Round(health.Value).ToString("0", Inv) + "% of its design capacity",
           Wh1(snap.FullMWh.Value / 1000.0) + " now vs " + Wh1(snap.DesignMWh.Value / 1000.0) + " when new" + cycles + advice);
         cap.Value = Math.Round(health.Value).ToString("0", Inv) + "%";
         items.Add(cap);
       } else {
-        items.Add(new LanmeLio.Kit.Item(Tone.Neutral, "Capacity not reported",
+        items.Add(new Item(Tone.Neutral, "Capacity not reported",
           "This battery doesn't tell Windows its design and full-charge capacity, so wear can't be measured."));
       }
 
       if (diag.GaugeMismatch != null) {
         // A gap of up to 3 points between Windows and the gauge still counts as matching.
         bool ok = diag.GaugeMismatch.Value <= 3;
-        items.Add(new LanmeLio.Kit.Item(ok ? Tone.Good : Tone.Warn,
+        items.Add(new Item(ok ? Tone.Good : Tone.Warn,
           ok ? "Windows shows what the battery reports" : "Windows % differs from the battery's own numbers",
           ok ? "The percentage in the taskbar matches remaining ÷ full-charge energy."
              : "Windows shows " + P(snap.WindowsPercent.Value) + " but remaining ÷ full charge is " + P(snap.GaugePercent.Value) + ". This often settles after a full charge."));
       } else {
-        items.Add(new LanmeLio.Kit.Item(Tone.Neutral, "Energy readings not available",
+        items.Add(new Item(Tone.Neutral, "Energy readings not available",
           "The battery doesn't report remaining energy, so only the percentage can be compared over time."));
       }
       if (demo) {
-        LanmeLio.Kit.Item sample = new LanmeLio.Kit.Item(Tone.Info, "Sample log", "3 days of readings every 30 seconds from a sample laptop, with " + diag.SampleCount.ToString("N0", Inv) + " readings.");
+        Item sample = new Item(Tone.Info, "Sample log", "3 days of readings every 30 seconds from a sample laptop, with " + diag.SampleCount.ToString("N0", Inv) + " readings.");
         sample.Glyph = Glyphs.Chart;
         items.Add(sample);
       } else {
-        LanmeLio.Kit.Item log = new LanmeLio.Kit.Item(Tone.Info, "Logging every 30 seconds while this window is open",
+        Item log = new Item(Tone.Info, "Logging every 30 seconds while this window is open",
           (diag.FirstSample.HasValue ? "Readings since " + When(diag.FirstSample.Value) : "Readings") + " stay on this PC for " + LookbackDays + " days. Minimize the window to keep logging.");
         log.Glyph = Glyphs.Chart;
         log.Value = Analyzer.Hours(diag.BatteryHours) + " on battery";
@@ -442,19 +442,19 @@ namespace LanmeLio.Calibration {
     }
 
     void FillEvents() {
-      List<LanmeLio.Kit.Item> items = new List<LanmeLio.Kit.Item>();
+      List<Item> items = new List<Item>();
       foreach (GaugeEvent e in diag.Events.Take(8)) {
         bool before = diag.ScoreFrom != null && e.Time < diag.ScoreFrom.Value;
-        LanmeLio.Kit.Item it;
+        Item it;
         if (e.Kind == EventKind.Drop) {
           Tone tone = e.Size >= 8 ? Tone.Bad : e.Size < 5 ? Tone.Info : Tone.Warn;
-          it = new LanmeLio.Kit.Item(tone, "Dropped from " + P(e.FromPercent) + " to " + P(e.ToPercent) + " in " + Minutes(e.Minutes),
+          it = new Item(tone, "Dropped from " + P(e.FromPercent) + " to " + P(e.ToPercent) + " in " + Minutes(e.Minutes),
             "On battery." + (e.ExpectedDrop == null ? "" : " The power draw explains about " + (e.ExpectedDrop.Value < 1 ? e.ExpectedDrop.Value.ToString("0.#", Inv) : Math.Round(e.ExpectedDrop.Value).ToString("0", Inv)) + "%."));
         } else if (e.Kind == EventKind.Rise) {
-          it = new LanmeLio.Kit.Item(Tone.Info, "Went up from " + P(e.FromPercent) + " to " + P(e.ToPercent) + " on battery",
+          it = new Item(Tone.Info, "Went up from " + P(e.FromPercent) + " to " + P(e.ToPercent) + " on battery",
             "The gauge corrected itself upward, a sign it had lost track.");
         } else {
-          it = new LanmeLio.Kit.Item(e.FromPercent >= 10 ? Tone.Bad : Tone.Neutral,
+          it = new Item(e.FromPercent >= 10 ? Tone.Bad : Tone.Neutral,
             "Lost power at " + P(e.FromPercent) + " on battery",
             e.FromPercent >= 10
               ? "Windows restarted " + Minutes(e.Minutes) + " after this last reading, without a proper shutdown."
@@ -472,7 +472,7 @@ namespace LanmeLio.Calibration {
     void FillProgress(CalibrationSession before) {
       CalibrationProgress p = diag.Progress;
       progress.TitleNote = before != null ? "since " + When(before.Time) : "last " + LookbackDays + " days";
-      List<LanmeLio.Kit.Item> items = new List<LanmeLio.Kit.Item> {
+      List<Item> items = new List<Item> {
         Step(p.FullAndRested, "Full charge, then an hour more on the charger", "Charge to 100% and stay plugged in for at least an hour."),
         Step(p.RanDown, "Ran down on battery to about 5%", p.RanDownTo == null ? "Unplug and use it until Windows hibernates at a low level." : null),
         Step(p.Recharged, "Charged back to 100% in one go", "Plug in and charge to 100% without unplugging.")
@@ -481,21 +481,21 @@ namespace LanmeLio.Calibration {
       if (p.RanDown != null && p.RanDownTo != null) items[1].Detail = "Lowest reading " + P(p.RanDownTo.Value) + ".";
       if (p.Done) {
         bool saved = LatestAfter != null;
-        items.Add(new LanmeLio.Kit.Item(diag.ScoreFrom != null ? Tone.Good : Tone.Info,
+        items.Add(new Item(diag.ScoreFrom != null ? Tone.Good : Tone.Info,
           saved ? "Calibration done and compared" : "Calibration done",
           saved ? "Your after snapshot is in the comparison." : diag.ScoreFrom != null
             ? "Accuracy now counts only readings since " + When(p.Recharged.Value) + ". Click Save as after to compare."
             : "Use the laptop on battery for 30 minutes or more with this app open, then click Save as after.") { Glyph = Glyphs.Star });
       } else if (before == null) {
-        items.Add(new LanmeLio.Kit.Item(Tone.Info, "Tip: save a before snapshot first",
+        items.Add(new Item(Tone.Info, "Tip: save a before snapshot first",
           "Progress is then tracked from that moment, and you can compare the results afterwards.") { Glyph = Glyphs.Info });
       }
       progress.SetItems(items);
     }
 
-    LanmeLio.Kit.Item Step(DateTime? done, string title, string hint) {
-      if (done != null) return new LanmeLio.Kit.Item(Tone.Good, title, null) { Value = When(done.Value), PlainValue = true };
-      return new LanmeLio.Kit.Item(Tone.Neutral, title, hint) { Value = "not yet", PlainValue = true };
+    Item Step(DateTime? done, string title, string hint) {
+      if (done != null) return new Item(Tone.Good, title, null) { Value = When(done.Value), PlainValue = true };
+      return new Item(Tone.Neutral, title, hint) { Value = "not yet", PlainValue = true };
     }
 
     // ------------------------------------------------------------ before / after
@@ -662,31 +662,31 @@ namespace LanmeLio.Calibration {
     static bool Quiet { get { return KitProgram.CaptureDir != null || KitProgram.Background; } }
 
     void FillGuidance() {
-      List<LanmeLio.Kit.Item> steps = new List<LanmeLio.Kit.Item>();
+      List<Item> steps = new List<Item>();
       for (int i = 0; i < Guidance.Steps.Length; i++) {
-        LanmeLio.Kit.Item it = new LanmeLio.Kit.Item(Tone.Neutral, (i + 1) + ". " + Guidance.Steps[i][0], Guidance.Steps[i][1]);
+        Item it = new Item(Tone.Neutral, (i + 1) + ". " + Guidance.Steps[i][0], Guidance.Steps[i][1]);
         // The power-settings link is attached to the fourth step by position, so it depends on the
         // order of Guidance.Steps.
         if (i == 3) {
-          LanmeLio.Kit.Item link = it.WithAction("Power settings", Glyphs.Settings, OpenPowerSettings);
+          Item link = it.WithAction("Power settings", Glyphs.Settings, OpenPowerSettings);
           link.ActionKind = ButtonKind.Link;
         }
         steps.Add(it);
       }
-      steps.Add(new LanmeLio.Kit.Item(Tone.Warn, "Not a routine", Guidance.Caution));
+      steps.Add(new Item(Tone.Warn, "Not a routine", Guidance.Caution));
       this.steps.SetItems(steps);
 
       bool highlighted;
       string maker = machine == null ? null : machine.Maker;
-      List<LanmeLio.Kit.Item> tips = new List<LanmeLio.Kit.Item>();
+      List<Item> tips = new List<Item>();
       foreach (MakerTip t in Guidance.For(maker, out highlighted)) {
-        LanmeLio.Kit.Item it = new LanmeLio.Kit.Item(Tone.Info, t.Title, t.Text);
+        Item it = new Item(Tone.Info, t.Title, t.Text);
         it.Glyph = Glyphs.Computer;
         // When the maker matches, only the first tip is marked as the user's laptop.
         if (highlighted && tips.Count == 0) { it.Chip("Your laptop", Tone.Good); it.Tone = Tone.Good; }
         tips.Add(it);
       }
-      LanmeLio.Kit.Item guide = new LanmeLio.Kit.Item(Tone.Info, "Read the full guide", "Why percentages drift, when calibration helps and when a battery is simply worn out.");
+      Item guide = new Item(Tone.Info, "Read the full guide", "Why percentages drift, when calibration helps and when a battery is simply worn out.");
       guide.Glyph = Glyphs.Globe;
       guide.WithAction("Calibration guide", Glyphs.Link, delegate { Links.Open(this, SiteLinks.Go("guide", SiteLinks.P("topic", "battery-calibration"))); }).ActionKind = ButtonKind.Link;
       tips.Add(guide);
