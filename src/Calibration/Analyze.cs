@@ -355,7 +355,7 @@ namespace LanmeLio.Calibration
 
             int i = 0;
             DateTime? top = null;
-            var apply = false;
+            var rested = false;
             for (; i < w.Count; i++)
             {
                 // Unplugging restarts the rest timer.
@@ -369,11 +369,11 @@ namespace LanmeLio.Calibration
                     p.FullAndRested = w[i].Time;
                     // The run-down search starts after the rested reading.
                     i++;
-                    apply = true;
+                    rested = true;
                     break;
                 }
             }
-            if (!apply) return p;
+            if (!rested) return p;
 
             while (i < w.Count)
             {
@@ -460,7 +460,7 @@ namespace LanmeLio.Calibration
             int step = Math.Max(1, (int)Math.Ceiling(w.Count / 180.0));
             // Event times, and the reading just before each, are always kept, so thinning cannot
             // hide a jump.
-            var drops = new HashSet<DateTime>(d.Events.Select(e => e.Time));
+            var eventTimes = new HashSet<DateTime>(d.Events.Select(e => e.Time));
 
             double est = double.NaN;
             Sample prev = null;
@@ -485,7 +485,7 @@ namespace LanmeLio.Calibration
 
                 if (gap && i > 0) { c.Percent.Add(double.NaN); c.Estimate.Add(double.NaN); c.Labels.Add(""); }
 
-                bool keep = i % step == 0 || i == w.Count - 1 || drops.Contains(k.Time) || (i + 1 < w.Count && drops.Contains(w[i + 1].Time));
+                bool keep = i % step == 0 || i == w.Count - 1 || eventTimes.Contains(k.Time) || (i + 1 < w.Count && eventTimes.Contains(w[i + 1].Time));
                 if (keep)
                 {
                     c.Percent.Add(k.Percent);
