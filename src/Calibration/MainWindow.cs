@@ -345,16 +345,16 @@ namespace LanmeLio.Calibration {
         return e.Kind == EventKind.Shutdown && e.FromPercent >= 10; }).ToList();
       if (realShutdowns.Count > 0) {
         // The shutdown shown is the one at the highest percentage, not the most recent one.
-        GaugeEvent last = realShutdowns.OrderByDescending(delegate(GaugeEvent e) { return e.FromPercent; }).First();
-        Item shut = new Item(Tone.Bad, "Shut down at " + P(last.FromPercent) + " on battery",
-          "The last reading before Windows lost power was " + P(last.FromPercent) + " (" + When(last.Time) + "). A calibrated, healthy battery runs down to a few percent. Calibrate first; if it keeps happening, the battery is likely worn out.");
+        GaugeEvent highest = realShutdowns.OrderByDescending(delegate(GaugeEvent e) { return e.FromPercent; }).First();
+        Item shut = new Item(Tone.Bad, "Shut down at " + P(highest.FromPercent) + " on battery",
+          "The last reading before Windows lost power was " + P(highest.FromPercent) + " (" + When(highest.Time) + "). A calibrated, healthy battery runs down to a few percent. Calibrate first; if it keeps happening, the battery is likely worn out.");
         shut.Value = realShutdowns.Count == 1 ? "once" : realShutdowns.Count + " times";
         if (earlierShut > 0) shut.Chip(earlierShut + " before calibration", Tone.Neutral);
         items.Add(shut);
       } else if (earlierShut > 0) {
-        GaugeEvent last = diag.EarlyShutdowns.OrderByDescending(delegate(GaugeEvent e) { return e.FromPercent; }).First();
+        GaugeEvent highest = diag.EarlyShutdowns.OrderByDescending(delegate(GaugeEvent e) { return e.FromPercent; }).First();
         Item all = new Item(Tone.Good, "No early shutdowns since the calibration",
-          "Before it, the laptop lost power at " + P(last.FromPercent) + " on battery (" + When(last.Time) + ").");
+          "Before it, the laptop lost power at " + P(highest.FromPercent) + " on battery (" + When(highest.Time) + ").");
         items.Add(all);
       } else if (diag.UnexplainedShutdowns.Count > 0) {
         int n = diag.UnexplainedShutdowns.Count;
@@ -513,11 +513,11 @@ namespace LanmeLio.Calibration {
       s.Drops = scored.Count(delegate(GaugeEvent e) { return e.Kind == EventKind.Drop; });
       s.LargestDrop = scored.Where(delegate(GaugeEvent e) { return e.Kind == EventKind.Drop; })
         .Select(delegate(GaugeEvent e) { return e.Size; }).DefaultIfEmpty(0).Max();
-      List<GaugeEvent> shutdowns = scored.Where(delegate(GaugeEvent e) {
+      List<GaugeEvent> early = scored.Where(delegate(GaugeEvent e) {
         return e.Kind == EventKind.Shutdown && e.FromPercent >= 10; }).ToList();
       // This holds the highest starting percentage among shutdowns at 10% or above. The lowest is
       // not used.
-      s.LowestShutdownPercent = shutdowns.Count == 0 ? (double?)null : shutdowns.Max(delegate(GaugeEvent e) { return e.FromPercent; });
+      s.LowestShutdownPercent = early.Count == 0 ? (double?)null : early.Max(delegate(GaugeEvent e) { return e.FromPercent; });
       s.Score = diag.Score;
       // Hours are rounded to two decimals before being stored in the snapshot.
       s.BatteryHours = Math.Round(diag.ScoredHours, 2);
@@ -532,26 +532,26 @@ namespace LanmeLio.Calibration {
         return;
       }
       // An unsaved after side shows the current values.
-      CalibrationSession R = after ?? (diag != null ? Current("now") : null);
+      CalibrationSession afterOrNow = after ?? (diag != null ? Current("now") : null);
       string title = after != null ? "After" : "Now (not saved)";
 
       List<CompareRow> rows = new List<CompareRow>();
       // An after that has not been saved shows "—" for its time.
       rows.Add(new CompareRow("Saved", before == null ? null : When(before.Time), after == null ? "—" : When(after.Time), null, Tone.Neutral));
-      rows.Add(new CompareRow("Full charge", before == null ? null : Wh(before.FullMWh), Wh(R.FullMWh), Delta(before == null ? null : before.FullMWh, R.FullMWh, 1000, " Wh", "0.0", Tone.Neutral, Tone.Neutral), Tone.Neutral));
+      rows.Add(new CompareRow("Full charge", before == null ? null : Wh(before.FullMWh), Wh(afterOrNow.FullMWh), Delta(before == null ? null : before.FullMWh, afterOrNow.FullMWh, 1000, " Wh", "0.0", Tone.Neutral, Tone.Neutral), Tone.Neutral));
       double? healthBefore = before == null ? null : Health(before);
-      double? healthNow = Health(R);
+      double? healthNow = Health(afterOrNow);
       rows.Add(new CompareRow("Health vs design", Pct(healthBefore), Pct(healthNow), Delta(healthBefore, healthNow, 1, " pts", "0", Tone.Neutral, Tone.Neutral), Tone.Neutral));
       // The sort key puts the drop count before the decimal point and the largest drop after it,
       // so the count decides first and the size breaks ties. For example, 3 drops of up to 12%
       // gives 3.12 and 3 drops of up to 8% gives 3.08, while 2 drops of up to 30% gives 2.30,
       // which still ranks better than either.
-      rows.Add(Better("Sudden % drops", before == null ? null : DropText(before), DropText(R), before == null ? (double?)null : before.Drops + before.LargestDrop / 100.0, R.Drops + R.LargestDrop / 100.0, true));
+      rows.Add(Better("Sudden % drops", before == null ? null : DropText(before), DropText(afterOrNow), before == null ? (double?)null : before.Drops + before.LargestDrop / 100.0, afterOrNow.Drops + afterOrNow.LargestDrop / 100.0, true));
       // No qualifying shutdown counts as 0, so "No" ranks best. Otherwise the value compared is
       // the highest percentage at which a shutdown at 10% or above happened, and lower is better.
-      rows.Add(Better("Shut down on battery at", before == null ? null : ShutText(before), ShutText(R), before == null ? (double?)null : (before.LowestShutdownPercent == null ? 0 : before.LowestShutdownPercent.Value), R.LowestShutdownPercent == null ? 0 : R.LowestShutdownPercent.Value, true));
-      rows.Add(Better("Accuracy score", before == null ? null : Num(before.Score), Num(R.Score), before == null ? (double?)null : before.Score, R.Score, false));
-      rows.Add(new CompareRow("Logged on battery", before == null ? null : Analyzer.Hours(before.BatteryHours), Analyzer.Hours(R.BatteryHours), null, Tone.Neutral));
+      rows.Add(Better("Shut down on battery at", before == null ? null : ShutText(before), ShutText(afterOrNow), before == null ? (double?)null : (before.LowestShutdownPercent == null ? 0 : before.LowestShutdownPercent.Value), afterOrNow.LowestShutdownPercent == null ? 0 : afterOrNow.LowestShutdownPercent.Value, true));
+      rows.Add(Better("Accuracy score", before == null ? null : Num(before.Score), Num(afterOrNow.Score), before == null ? (double?)null : before.Score, afterOrNow.Score, false));
+      rows.Add(new CompareRow("Logged on battery", before == null ? null : Analyzer.Hours(before.BatteryHours), Analyzer.Hours(afterOrNow.BatteryHours), null, Tone.Neutral));
 
       string note = "After a calibration the full-charge value often goes down a little: the gauge now reports what the battery really holds. That isn't new wear.";
       if (before == null) note = "Save as before is missing, so only the after snapshot is shown. " + note;
