@@ -68,7 +68,7 @@ namespace LanmeLio.Calibration
             d.Sessions = new List<CalibrationSession>
             {
                 new CalibrationSession { Id = "demo-before", Label = "before", Time = saved + shift, FullMWh = 50100, DesignMWh = DesignMWh,
-                    WearPercent = 12.1, Cycles = 286, Drops = 2, LargestDrop = 9, LowestShutdownPercent = 23, Score = 39, BatteryHours = 2.76 }
+                    WearPercent = 12.1, Cycles = 286, Drops = 2, LargestDrop = 9, ShutdownPercent = 23, Score = 39, BatteryHours = 2.76 }
             };
             d.Machine = new MachineInfo { ComputerName = "DEMO-LAPTOP", Maker = "Lenovo", FriendlyModel = "ThinkPad T14 Gen 2" };
             d.Snapshot = new BatterySnapshot

@@ -515,9 +515,8 @@ namespace LanmeLio.Calibration {
         .Select(delegate(GaugeEvent e) { return e.Size; }).DefaultIfEmpty(0).Max();
       List<GaugeEvent> early = scored.Where(delegate(GaugeEvent e) {
         return e.Kind == EventKind.Shutdown && e.FromPercent >= 10; }).ToList();
-      // This holds the highest starting percentage among shutdowns at 10% or above. The lowest is
-      // not used.
-      s.LowestShutdownPercent = early.Count == 0 ? (double?)null : early.Max(delegate(GaugeEvent e) { return e.FromPercent; });
+      // This holds the highest starting percentage among shutdowns at 10% or above.
+      s.ShutdownPercent = early.Count == 0 ? (double?)null : early.Max(delegate(GaugeEvent e) { return e.FromPercent; });
       s.Score = diag.Score;
       // Hours are rounded to two decimals before being stored in the snapshot.
       s.BatteryHours = Math.Round(diag.ScoredHours, 2);
@@ -549,7 +548,7 @@ namespace LanmeLio.Calibration {
       rows.Add(Better("Sudden % drops", before == null ? null : DropText(before), DropText(afterOrNow), before == null ? (double?)null : before.Drops + before.LargestDrop / 100.0, afterOrNow.Drops + afterOrNow.LargestDrop / 100.0, true));
       // No qualifying shutdown counts as 0, so "No" ranks best. Otherwise the value compared is
       // the highest percentage at which a shutdown at 10% or above happened, and lower is better.
-      rows.Add(Better("Shut down on battery at", before == null ? null : ShutText(before), ShutText(afterOrNow), before == null ? (double?)null : (before.LowestShutdownPercent == null ? 0 : before.LowestShutdownPercent.Value), afterOrNow.LowestShutdownPercent == null ? 0 : afterOrNow.LowestShutdownPercent.Value, true));
+      rows.Add(Better("Shut down on battery at", before == null ? null : ShutText(before), ShutText(afterOrNow), before == null ? (double?)null : (before.ShutdownPercent == null ? 0 : before.ShutdownPercent.Value), afterOrNow.ShutdownPercent == null ? 0 : afterOrNow.ShutdownPercent.Value, true));
       rows.Add(Better("Accuracy score", before == null ? null : Num(before.Score), Num(afterOrNow.Score), before == null ? (double?)null : before.Score, afterOrNow.Score, false));
       rows.Add(new CompareRow("Logged on battery", before == null ? null : Analyzer.Hours(before.BatteryHours), Analyzer.Hours(afterOrNow.BatteryHours), null, Tone.Neutral));
 
@@ -595,8 +594,8 @@ namespace LanmeLio.Calibration {
     }
 
     static string ShutText(CalibrationSession s) {
-      if (s.LowestShutdownPercent == null) return "No";
-      return Math.Round(s.LowestShutdownPercent.Value).ToString("0", Inv) + "%";
+      if (s.ShutdownPercent == null) return "No";
+      return Math.Round(s.ShutdownPercent.Value).ToString("0", Inv) + "%";
     }
 
     static string Wh(double? mwh) {

@@ -71,7 +71,7 @@ namespace LanmeLio.Calibration
 
         public int Drops { get; set; }
         public double LargestDrop { get; set; }
-        public double? LowestShutdownPercent { get; set; }
+        public double? ShutdownPercent { get; set; }
         public double? Score { get; set; }
         public double BatteryHours { get; set; }
 
@@ -79,7 +79,7 @@ namespace LanmeLio.Calibration
         {
             return new JsonObject { { "id", Id }, { "label", Label }, { "time", Time.ToString("yyyy-MM-dd'T'HH:mm:ss", CultureInfo.InvariantCulture) },
                 { "fullMWh", FullMWh }, { "designMWh", DesignMWh }, { "wearPercent", WearPercent }, { "cycles", Cycles },
-                { "drops", Drops }, { "largestDrop", LargestDrop }, { "shutdownPercent", LowestShutdownPercent },
+                { "drops", Drops }, { "largestDrop", LargestDrop }, { "shutdownPercent", ShutdownPercent },
                 { "score", Score }, { "batteryHours", BatteryHours } };
         }
 
@@ -97,7 +97,7 @@ namespace LanmeLio.Calibration
             var cy = Json.Num(o, "cycles"); if (cy != null) s.Cycles = (int)cy.Value;
             // Missing counts and sizes default to 0.
             s.Drops = (int)(Json.Num(o, "drops") ?? 0); s.LargestDrop = Json.Num(o, "largestDrop") ?? 0;
-            s.LowestShutdownPercent = Json.Num(o, "shutdownPercent"); s.Score = Json.Num(o, "score");
+            s.ShutdownPercent = Json.Num(o, "shutdownPercent"); s.Score = Json.Num(o, "score");
             s.BatteryHours = Json.Num(o, "batteryHours") ?? 0;
             return s;
         }

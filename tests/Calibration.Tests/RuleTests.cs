@@ -153,7 +153,7 @@ namespace LanmeLio.Calibration.Tests
             string dir = TempDir();
             var store = new Store(dir, false);
             var before = new CalibrationSession { Id = "a\"b\\c é", Label = "before", Time = T0, FullMWh = 50100, DesignMWh = 57000, WearPercent = 12.1,
-                Cycles = 286, Drops = 2, LargestDrop = 9.5, LowestShutdownPercent = 23, Score = 39, BatteryHours = 2.76 };
+                Cycles = 286, Drops = 2, LargestDrop = 9.5, ShutdownPercent = 23, Score = 39, BatteryHours = 2.76 };
             var after = new CalibrationSession { Id = "b", Label = "after", Time = T0.AddDays(1) };
             store.SaveSessions(new List<CalibrationSession> { after, before });
 
@@ -161,7 +161,7 @@ namespace LanmeLio.Calibration.Tests
             Assert.Equal(new[] { "a\"b\\c é", "b" }, back.Select(x => x.Id));
             CalibrationSession b = back[0];
             Assert.Equal(new object[] { "before", T0, 50100.0, 57000.0, 12.1, 286, 2, 9.5, 23.0, 39.0, 2.76 },
-                new object[] { b.Label, b.Time, b.FullMWh, b.DesignMWh, b.WearPercent, b.Cycles, b.Drops, b.LargestDrop, b.LowestShutdownPercent, b.Score, b.BatteryHours });
+                new object[] { b.Label, b.Time, b.FullMWh, b.DesignMWh, b.WearPercent, b.Cycles, b.Drops, b.LargestDrop, b.ShutdownPercent, b.Score, b.BatteryHours });
             Assert.Null(back[1].FullMWh);
             Assert.Null(back[1].Score);
 
